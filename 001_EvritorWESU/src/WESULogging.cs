@@ -20,7 +20,7 @@ internal class WESULogging
                 // remove all line feeds from messages
                 sMessage= sMessage.Replace("\n", "");
                 string sLogLine = sTimeStamp + " " + sMessage;
-                File.AppendAllTextAsync(_sLogFileName, sLogLine + "\n");
+                File.AppendAllText(_sLogFileName, sLogLine + "\n");
             }
         }
         catch { Console.WriteLine("Exception in WESULogging::Log"); }
