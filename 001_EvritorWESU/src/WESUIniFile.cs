@@ -229,7 +229,7 @@ namespace Evritor.WESU
             string[] sLines, 
             bool bAppend = false)
         {
-            return LoadStrings(WESU_Type.WESU_Load_WESUFile, "", sLines, false);       
+            return LoadStrings(WESU_Type.WESU_Load_WESUFile, "", sLines, bAppend);       
         }
 
         public bool LoadAndValidateWESU(
