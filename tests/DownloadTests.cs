@@ -19,12 +19,8 @@ public class DownloadTests
 
     static string SignedCatalogueText()
     {
-        var ini = new WESUIniFile();
-        ini.LoadWESUStrings(TestKeys.Catalogue);
-        TestKeys.SignECCP256(ini);
-        TestKeys.SignRSA(ini);
         string path = Path.GetTempFileName();
-        ini.SaveToFile(path);
+        TestKeys.SignedCatalogue().SaveToFile(path);
         return File.ReadAllText(path).Replace("\n", "\r\n");
     }
 

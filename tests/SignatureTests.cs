@@ -5,15 +5,6 @@ namespace Tests;
 // Jobs 3 and 4: signing a catalogue and validating it with a caller's public keys.
 public class SignatureTests
 {
-    static WESUIniFile Signed()
-    {
-        var ini = new WESUIniFile();
-        ini.LoadWESUStrings(TestKeys.Catalogue);
-        TestKeys.SignECCP256(ini);
-        TestKeys.SignRSA(ini);
-        return ini;
-    }
-
     static bool SaveAndValidate(WESUIniFile ini, out WESUIniFile loaded, string? rsaPublicKey = null)
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "isut.txt");
@@ -25,7 +16,7 @@ public class SignatureTests
     [Fact]
     public void ValidateSignedCatalogue_WithTheCallersKeys_LoadsIt()
     {
-        WESUIniFile ini = Signed();
+        WESUIniFile ini = TestKeys.SignedCatalogue();
 
         Assert.True(SaveAndValidate(ini, out WESUIniFile loaded));
 
@@ -38,13 +29,13 @@ public class SignatureTests
     public void ValidateCatalogue_FailsAndClears_WhenASignatureIsMissingOrWrong_OrAValueChanged()
     {
         var tampered = new List<WESUIniFile>();
-        WESUIniFile ini = Signed();
+        WESUIniFile ini = TestKeys.SignedCatalogue();
         ini.SetSignatureECCP256("");
         tampered.Add(ini);
-        ini = Signed();
+        ini = TestKeys.SignedCatalogue();
         ini.SetSignatureRSA("");
         tampered.Add(ini);
-        ini = Signed();
+        ini = TestKeys.SignedCatalogue();
         ini.SetValue("Tool", "Version", "9.9");
         tampered.Add(ini);
 
@@ -54,14 +45,14 @@ public class SignatureTests
             Assert.Equal("", loaded.GetValue("Tool", "Version"));
         }
         new WESUKeyGeneratorRSA().GenerateRSAKeyPair(out _, out string otherRsaPublicKey);
-        Assert.False(SaveAndValidate(Signed(), out _, otherRsaPublicKey));
+        Assert.False(SaveAndValidate(TestKeys.SignedCatalogue(), out _, otherRsaPublicKey));
         Assert.False(new WESUIniFile().LoadAndValidateWESU("/missing/isut.txt", TestKeys.Ecc.Public, TestKeys.Rsa.Public));
     }
 
     [Fact]
     public void ASignature_DoesNotVerifyUnderAnotherKeyPair()
     {
-        string hash = Signed().ComputeHash(TestKeys.HashKey);
+        string hash = TestKeys.SignedCatalogue().ComputeHash(TestKeys.HashKey);
         new WESUKeyGeneratorECCP256().GenerateNistP256KeyPair(out _, out byte[] otherEccPublicKey);
         byte[] eccSignature = new WESUKeyGeneratorECCP256().SignWithPrivateKey(hash, TestKeys.Ecc.Private);
 

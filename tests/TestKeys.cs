@@ -31,6 +31,15 @@ static class TestKeys
     public static void SignRSA(WESUIniFile ini) =>
         ini.SetSignatureRSA(Convert.ToBase64String(new WESUKeyGeneratorRSA().SignWithPublicOrPrivateKey(ini.ComputeHash(HashKey), Rsa.Private)));
 
+    public static WESUIniFile SignedCatalogue()
+    {
+        var ini = new WESUIniFile();
+        ini.LoadWESUStrings(Catalogue);
+        SignECCP256(ini);
+        SignRSA(ini);
+        return ini;
+    }
+
     public static readonly string[] Catalogue =
     {
         "[General]", "NumApplications=1",
