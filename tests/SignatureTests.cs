@@ -38,6 +38,9 @@ public class SignatureTests
         ini = TestKeys.SignedCatalogue();
         ini.SetValue("Tool", "Version", "9.9");
         tampered.Add(ini);
+        ini = TestKeys.SignedCatalogue();
+        ini.SetValue("General", "EncryptionPublicKey", "00");
+        tampered.Add(ini);
 
         foreach (WESUIniFile each in tampered)
         {

@@ -747,12 +747,12 @@ namespace Evritor.WESU
             // Add entries to the list, skipping the signature keys
             foreach (var sectionKey in _sections.Keys.OrderBy(x => x, StringComparer.InvariantCultureIgnoreCase))
             {
-                // Every section name is added; the keys of the _GeneralSection are skipped as it holds the signatures.
+                // Every section name and value is added, the General section's too; only the signature keys are skipped.
                 hashEntries.Add($"[{sectionKey}]");
 
                 foreach (var key in _sections[sectionKey].Keys.OrderBy(key => key, StringComparer.InvariantCultureIgnoreCase))
                 {
-                    if (sectionKey != _GeneralSection && key != _KeySignatureECCP256 && key != _KeySignatureRSA)
+                    if (key != _KeySignatureECCP256 && key != _KeySignatureRSA)
                     {
                         hashEntries.Add($"{key}={_sections[sectionKey][key]}");
                     }
