@@ -40,6 +40,7 @@ public class EncryptionTests
         Assert.Equal("secret", asymetric.Decrypt(asymetric.Encrypt("secret", publicKey), privateKey));
         Assert.Equal("", asymetric.Decrypt(asymetric.Encrypt("secret", publicKey), otherPrivateKey));
         Assert.Equal("", asymetric.Encrypt("secret", "not a key"));
+        Assert.Equal("", WESUEncryption.Encrypt("secret", "not a key"));
         Assert.ThrowsAny<CryptographicException>(() => WESUEncryption.Decrypt(string.Join("?", parts[0], parts[1], parts[2], Convert.ToBase64String(tag)), privateKey));
         Assert.ThrowsAny<CryptographicException>(() => new WESUSymetricEncryption().Decrypt(string.Join("?", parts[1..]), new byte[32]));
     }

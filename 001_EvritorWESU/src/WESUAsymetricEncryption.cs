@@ -33,7 +33,7 @@ internal class WESUAsymetricEncryption : WESUCompressDecompress
     {
         try
         {
-            var provider = new RSACryptoServiceProvider();
+            using var provider = new RSACryptoServiceProvider();
             provider.ImportRSAPublicKey(ConvertHexStringToBytes(sPublicKey), out _);
             byte[] cypherBytes = provider.Encrypt(bPlainText, RSAEncryptionPadding.Pkcs1);
             return WESUCompressDecompress.ConvertBinaryToBase64String(cypherBytes);
@@ -46,13 +46,13 @@ internal class WESUAsymetricEncryption : WESUCompressDecompress
         return Encrypt(CompressStringToBytes(sPlainText), sPublicKey);
     }
 
-    public byte[] DecryptToBytes(string sCypherText, string sPrivateKey)
+    public byte[]? DecryptToBytes(string sCypherText, string sPrivateKey)
     {
-        byte[] dataBytes = new byte[0];
+        byte[]? dataBytes = null;
 
         try
         {
-            var provider = new RSACryptoServiceProvider();
+            using var provider = new RSACryptoServiceProvider();
             provider.ImportRSAPrivateKey(ConvertHexStringToBytes(sPrivateKey), out _);
             dataBytes = provider.Decrypt(ConvertBase64StringtoBinary(sCypherText), RSAEncryptionPadding.Pkcs1);
         }
@@ -64,7 +64,7 @@ internal class WESUAsymetricEncryption : WESUCompressDecompress
     {
         try
         {
-            byte[] dataBytes = DecryptToBytes(sCypherText, sPrivateKey);
+            byte[]? dataBytes = DecryptToBytes(sCypherText, sPrivateKey);
             if (null == dataBytes) { return ""; }
             return DecompressStringFromBytes(dataBytes);
         }

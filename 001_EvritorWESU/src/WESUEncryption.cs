@@ -17,6 +17,8 @@ internal class WESUEncryption : WESUCompressDecompress
 
         WESUAsymetricEncryption asymetricencrypt = new WESUAsymetricEncryption();
         string sKeyEncryptedWithPublicKey = asymetricencrypt.Encrypt(bKey, sPublicKey);
+        // The key could not be wrapped (for example a malformed public key), so nothing could decrypt the text.
+        if (sKeyEncryptedWithPublicKey.Length == 0) { return ""; }
 
         WESUSymetricEncryption symetricencrypt = new WESUSymetricEncryption();
         string sPlainTextEncrypted = symetricencrypt.Encrypt(sPlainText, bKey);
