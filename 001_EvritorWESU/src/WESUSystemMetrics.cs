@@ -37,8 +37,8 @@ namespace Evritor.WESU
             double Value = Math.Log(uiValue, 16) + 1;
             int numberOfHexDigits = Convert.ToInt32(Value);
 
-            // Only counts 1 to 7 reach the switch, so any other count returns the input unmasked.
-            if ((numberOfHexDigits > 0) && (numberOfHexDigits < 8))
+            // Every count from 1 up reaches the switch, so each value is masked.
+            if (numberOfHexDigits > 0)
             {
                 uint AndMask = uint.MaxValue;
                 switch (numberOfHexDigits)

@@ -212,7 +212,7 @@ namespace Evritor.WESU
                 if (OperatingSystem.IsWindows() && !string.IsNullOrEmpty(RegistryKeyName))
                 {
                     // Opened writable, because a read-only key cannot delete values.
-                    RegistryKey RegistrySubKey = Registry.CurrentUser.OpenSubKey(RegistryKeyName, true);
+                    using RegistryKey? RegistrySubKey = Registry.CurrentUser.OpenSubKey(RegistryKeyName, true);
                     // A missing key returns false without raising an error.
                     if (RegistrySubKey != null)
                     {
