@@ -25,7 +25,7 @@ public class DownloadTests
     }
 
     [Fact]
-    public async Task Download_OverHttp_CachesTheRawResponse_ParsesIt_AndTheBuiltInKeysRejectIt()
+    public async Task Download_OverHttp_ParsesIt_AndTheBuiltInKeysRejectIt_KeepingTheCachedCopy()
     {
         string body = SignedCatalogueText();
         string prefix = $"http://127.0.0.1:{FreePort()}/";
@@ -43,13 +43,14 @@ public class DownloadTests
         string log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "log.txt");
         var wesu = new WESUClass();
         string cache = wesu.getLocalWESUCacheFilenamePath();
+        File.WriteAllText(cache, "[General]\r\nkept");
         wesu.SetLogfile(log);
 
         Assert.False(await wesu.Download(url, cache));
         await serve;
 
-        Assert.Equal(body, File.ReadAllText(cache));
-        Assert.Equal("Local Dev Testing", wesu.GetWESUSource());
+        Assert.Equal("[General]\r\nkept", File.ReadAllText(cache));
+        Assert.Equal("Downloading...", wesu.GetWESUSource());
         Assert.Contains("ISUT download from " + url + " successful", File.ReadAllText(log));
         Assert.Equal("", wesu.GetValue("Tool", "Version"));
         Assert.Equal("", new WESUClass().GetValue("Tool", "Version"));

@@ -6,17 +6,17 @@ namespace Tests;
 public class VersionTests
 {
     [Fact]
-    public void ExtractBaseVersionNumber_PadsThreePartsToTwoDigits_AndFailsOnNonDigits()
+    public void ExtractBaseVersionNumber_PadsThreePartsToSixDigits_AndFailsOnNonDigits()
     {
         var wesu = new WESUClass();
-        int iVersion;
+        long iVersion;
 
         Assert.True(wesu.ExtractBaseVersionNumber("1.2.3", out iVersion));
-        Assert.Equal(10203, iVersion);
+        Assert.Equal(1000002000003, iVersion);
         Assert.True(wesu.ExtractBaseVersionNumber("1,12:3.99", out iVersion));
-        Assert.Equal(11203, iVersion);
+        Assert.Equal(1000012000003, iVersion);
         Assert.True(wesu.ExtractBaseVersionNumber("2", out iVersion));
-        Assert.Equal(20000, iVersion);
+        Assert.Equal(2000000000000, iVersion);
         Assert.False(wesu.ExtractBaseVersionNumber("1.2b", out iVersion));
         Assert.Equal(0, iVersion);
     }
@@ -27,6 +27,8 @@ public class VersionTests
         var wesu = new WESUClass();
 
         Assert.True(wesu.IsUpgradeVersionNewerThanInstalledVersion("1.10", "1.9.9"));
+        Assert.True(wesu.IsUpgradeVersionNewerThanInstalledVersion("2.0.0", "1.100.0"));
+        Assert.False(wesu.IsUpgradeVersionNewerThanInstalledVersion("1.100.0", "2.0.0"));
         Assert.False(wesu.IsUpgradeVersionNewerThanInstalledVersion("1.2", "1.2.0.7"));
         Assert.False(wesu.IsUpgradeVersionNewerThanInstalledVersion("1.2", "1.3"));
         Assert.False(wesu.IsUpgradeVersionNewerThanInstalledVersion("1.3", "1.2b"));

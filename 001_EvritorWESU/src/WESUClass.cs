@@ -47,6 +47,7 @@ namespace Evritor.WESU
         public async Task<bool> Download(string sURL, string sSaveToLocalCacheFolder = "", string sUserAgent = "")
         {
             bool bResult = false;
+            string response = "";
             _sWESUSource = "Downloading...";
             try
             {
@@ -75,15 +76,8 @@ namespace Evritor.WESU
                         {
                             client.DefaultRequestHeaders.Add("User-Agent", "iTools Software Update Tool " + sUserAgent);
                             // Perform a simple GET request
-                            string response = await client.GetStringAsync(sURL);
+                            response = await client.GetStringAsync(sURL);
                             Console.WriteLine("URL: " + sURL + " - got " + response);
-                            // The raw response is written to the cache before it is parsed or its
-                            // signature checked. An invalid download therefore still replaces the
-                            // cached copy on disk.
-                            if (sSaveToLocalCacheFolder.Length > 0)
-                            {
-                                SaveToLocalCache(sSaveToLocalCacheFolder, response);
-                            }
                             // Only '\n' is split on, so for CRLF text each line keeps its trailing
                             // '\r' for the loader to handle.
                             string[] sLines = response.Split('\n');
@@ -147,11 +141,18 @@ namespace Evritor.WESU
                 Console.WriteLine("Request failed: " + e.Message);
             }
             // The signature is checked after any successful load, whether local or online. On
-            // failure the loaded data is cleared so no unverified entries remain.
+            // failure the loaded data is cleared so no unverified entries remain, the source is
+            // no longer reported, and the cached copy on disk is kept.
             if(bResult && !CheckSignatureIsValid("3059301306072A8648CE3D020106082A8648CE3D030107034200042DA17728FDB1FCB99DA9F93E687B116C6A59774124C5CC5184DCE3B0B047D26A48ABD49C611B790998169E13E6953C2814025B6A60B6392393130DCB53B206A2", "<RSAKeyValue><Modulus>xLUGPPRFXHk87BUgNEoekLaghxthr4DtFCcMu9JD/Cl7BsaCAmqGCp4vIivhNjA5OdFxUmBsxeei3KdbBJ3ZqylEGAe7mwKckgT+VTzPHzZkCyAzFrzzyvJ7SPI2MKq37apxl5ZRzpv8xgHkckM1yL7gXfSyu3sHS+cM4KRJ8lQiRFm5dmDOKehMarV8c3TwKzshOh1xYqMampIOZWB0HDNcP5fxShG81qIphAzefj2jns3WW5mL5Mv5ERJP0HJ153N+eqZ5Nuupg8kDaFt9YEU1il4RhzM3XfDTLNQmS+mnxzuPdo9DkmK7Wgv8GQlDrAOGTWlaswYxkX2ZVR9DF8hgn7PsWbGjjFa3vy4TR2vYSC+X68fu1YHb72pDg44rz66k3+r5QgUOLSmA2WdpsIE8oTiR+V7zOu4gVwOVIGu4gf/UhqNarqK1lEKkkADCQhKc+DPhBP+zLkUyR6DG7F1Vr8QoJ9FNGS4GNhtnCCn71+b6gR0lWECDp+d7m3M/NrIcW6Vqw61mp98OocoAdHRhSqNbc6IIXozQzbUNw6x+P3IBEESYKVAJI1Sz0ewFs4UvP9Qf78RH40XUEf5/AGXBhAagYA/6QNqlUDTQE8PsymmQpll+kqtFoesC0emxRpzzhniy9lPYDNLV8Gt+Qdy2U5aXSNpuxDBEAM4/Ow0=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", false))
             {
                 bResult = false;
                 this.Clear();
+                _sWESUSource = "Downloading...";
+            }
+            // Only a verified online download replaces the cached copy, with the raw response.
+            if (bResult && response.Length > 0 && sSaveToLocalCacheFolder.Length > 0)
+            {
+                SaveToLocalCache(sSaveToLocalCacheFolder, response);
             }
             return bResult;
         }
@@ -327,7 +328,7 @@ namespace Evritor.WESU
         {
             bool bResult = false;
 
-            int iVersion = 0;
+            long iVersion = 0;
             // If the installed version cannot be parsed, no restriction applies. The caller then
             // goes on to the comparison, which also fails to parse and returns false.
             if (ExtractBaseVersionNumber(sInstalledVersion, out iVersion))
@@ -340,7 +341,7 @@ namespace Evritor.WESU
                         string sOriginalVersionMax = GetValue(dApplication, _KeyOriginalVersionMax);
                         if (sOriginalVersionMax.Length > 0)
                         {
-                            int iOriginalVersionMax = 0;
+                            long iOriginalVersionMax = 0;
                             // A version above the maximum or below the minimum marks the install
                             // as restricted. Bounds that cannot be parsed are ignored rather than
                             // treated as violations.
@@ -352,7 +353,7 @@ namespace Evritor.WESU
                         string sOriginalVersionMin = GetValue(dApplication, _KeyOriginalVersionMin);
                         if (sOriginalVersionMin.Length > 0)
                         {
-                            int iOriginalVersionMin = 0;
+                            long iOriginalVersionMin = 0;
                             if ((ExtractBaseVersionNumber(sOriginalVersionMin, out iOriginalVersionMin)) && (iVersion < iOriginalVersionMin))
                             {
                                 bResult = true;
@@ -364,7 +365,7 @@ namespace Evritor.WESU
             return bResult;
         }
 
-        public bool ExtractBaseVersionNumber(string sFullVersionString, out int iVersion)
+        public bool ExtractBaseVersionNumber(string sFullVersionString, out long iVersion)
         {
             char[] chSeparator = { '.', ',', ':' };
             // Splits on '.', ',' or ':' and keeps at most the first three parts, so a fourth part
@@ -374,23 +375,22 @@ namespace Evritor.WESU
             int i = 0;
             while ((i < 3 ) && (i < sVersions.Count()))
             {
-                // Each part is left-padded to two digits and joined. For example, "1.2.3" gives
-                // "010203", which parses to 10203. A part of three or more digits is not
-                // truncated, so "1.100" gives "01100", which then pads to "011000" and compares
-                // above "2.0" ("020000"). Ordering is only reliable while every part is below 100.
-                sTmp += sVersions[i].PadLeft(2, '0');
+                // Each part is left-padded to six digits and joined. For example, "1.2.3" gives
+                // "000001000002000003", which parses to 1000002000003, and "1.100" compares
+                // below "2.0". Ordering is reliable while every part has at most six digits.
+                sTmp += sVersions[i].PadLeft(6, '0');
                 i++;
             }
-            // Right-padding to six digits makes a shorter string compare as if its missing parts
-            // were zero. For example, "2" becomes "020000", the same as "2.0.0".
-            while (sTmp.Length < 6)
+            // Right-padding to eighteen digits makes a shorter string compare as if its missing parts
+            // were zero. For example, "2" becomes "000002000000000000", the same as "2.0.0".
+            while (sTmp.Length < 18)
             {
                 sTmp += "0";
             }
             iVersion = 0;
             // Any non-digit part (for example "1.2b") makes the parse fail, and callers then treat
-            // the version as not comparable. A value too long for int also fails here.
-            if (int.TryParse(sTmp, out iVersion))
+            // the version as not comparable. A value too long for long also fails here.
+            if (long.TryParse(sTmp, out iVersion))
             {
                 return true;
             }
@@ -399,8 +399,8 @@ namespace Evritor.WESU
 
         public bool IsUpgradeVersionNewerThanInstalledVersion(string sUpgradeVersion, string sInstalledVersion)
         {
-            int iUpgradeVersion;
-            int iInstalledVersion;
+            long iUpgradeVersion;
+            long iInstalledVersion;
             if (ExtractBaseVersionNumber(sUpgradeVersion, out iUpgradeVersion))
             {
                 if (ExtractBaseVersionNumber(sInstalledVersion, out iInstalledVersion))
@@ -477,8 +477,8 @@ namespace Evritor.WESU
                                     {
                                         continue;
                                     }
-                                    int iVersionRequired = 0;
-                                    int iVersionInstalled = 0;
+                                    long iVersionRequired = 0;
+                                    long iVersionInstalled = 0;
                                     // The dependency must match the required base version exactly.
                                     // Any parse failure or mismatch skips the variant.
                                     if (!ExtractBaseVersionNumber(sDependencyApplicationVersionRequired, out iVersionRequired) ||
