@@ -264,7 +264,7 @@ namespace Evritor.WESU
             return bSuccess;
         }
 
-            public bool Load(
+        public bool Load(
             WESU_Type WESUType,
             string sFileNamePath,            
             bool bAppend = false)
@@ -339,7 +339,7 @@ namespace Evritor.WESU
                 // Write the General section first
                 if (_sections.ContainsKey(_GeneralSection))
                 {
-                    writer.WriteLine("[General]");
+                    writer.WriteLine($"[{_GeneralSection}]");
                     foreach (var key in _sections[_GeneralSection].Keys.OrderBy(x => x, StringComparer.InvariantCultureIgnoreCase))
                     {
                         writer.WriteLine($"{key}={_sections[_GeneralSection][key]}");
@@ -547,7 +547,6 @@ namespace Evritor.WESU
             if (signatureECCP256.Length > 0)
             {
                 // ******************* Signature VERIFICATION *******************
-                var keyGen = new WESUKeyGeneratorECCP256();
                 if (WESUKeyGeneratorECCP256.VerifyWithP256PublicKey(sComputedHash, signatureECCP256, SignatureECCP256PublicKey))
                 {
                     bIsValidECCP256 = true;
@@ -647,7 +646,7 @@ namespace Evritor.WESU
             return false;
         }
 
-        private string LoadRCAPrivateKeyFromRegistry(bool bIsDevelopmentBuild)
+        private string LoadRSAPrivateKeyFromRegistry(bool bIsDevelopmentBuild)
         {
             string value = "";
             try
@@ -677,7 +676,7 @@ namespace Evritor.WESU
         // This is only required by the builder
         public bool GenerateSignatureUsingRCSPrivateKey(bool bIsDevelopmentBuild = false, bool bDebugOutput = false)
         {
-            string signaturePrivateKey = LoadRCAPrivateKeyFromRegistry(bIsDevelopmentBuild);
+            string signaturePrivateKey = LoadRSAPrivateKeyFromRegistry(bIsDevelopmentBuild);
             if (signaturePrivateKey.Length>0)
             {
                 // ******************* Signature COMPUTE *******************
@@ -690,7 +689,7 @@ namespace Evritor.WESU
 
                 // used to create a public/private key pair. Uses PKCS1 format.
                 var keyGen = new WESUKeyGeneratorRSA();
-                string sSignature = Convert.ToBase64String(keyGen.SignWithPublicOrPrivateKey(sComputedHash, signaturePrivateKey)).Replace("-", "");
+                string sSignature = Convert.ToBase64String(keyGen.SignWithPublicOrPrivateKey(sComputedHash, signaturePrivateKey));
                 if (bDebugOutput)
                 {
                     Console.WriteLine("Ini File Signature: " + sSignature);
