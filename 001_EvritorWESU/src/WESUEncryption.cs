@@ -30,17 +30,17 @@ internal class WESUEncryption : WESUCompressDecompress
     // due to any intentional tampering:  it just returns "", since there is no information about what the tampering actually was.
     public static string Decrypt(string sCypherText, string sPrivateKey)
     {
-        string[] array = sCypherText.Split("?");
-        if (array.Length > 1)
+        string[] sFields = sCypherText.Split("?");
+        if (sFields.Length > 1)
         {
             WESUAsymetricEncryption asymetricencrypt = new WESUAsymetricEncryption();
-            byte[]? bKey = asymetricencrypt.DecryptToBytes(array[0], sPrivateKey);
+            byte[]? bKey = asymetricencrypt.DecryptToBytes(sFields[0], sPrivateKey);
             if (null != bKey)
             {
                 WESUSymetricEncryption symetricencrypt = new WESUSymetricEncryption();
-                string sTemp = "";
-                for (int index = 1; index < array.Length; ++index) { sTemp = sTemp + array[index] + "?"; }
-                return symetricencrypt.Decrypt(sTemp, bKey);
+                string sCipherTextWithNonceAndTag = "";
+                for (int index = 1; index < sFields.Length; ++index) { sCipherTextWithNonceAndTag = sCipherTextWithNonceAndTag + sFields[index] + "?"; }
+                return symetricencrypt.Decrypt(sCipherTextWithNonceAndTag, bKey);
             }
         }
         return "";

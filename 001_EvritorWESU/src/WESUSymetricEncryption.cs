@@ -9,28 +9,28 @@ using System.Security.Cryptography;
 internal class WESUSymetricEncryption : WESUCompressDecompress
 {
     private const int _nonceLength = 12;
-    private const int _tagLenth = 16;
+    private const int _tagLength = 16;
 
     public string Encrypt(string sPlainText, byte[] bKey)
     {
         string sCipherText = "";
-        using (var aesGcm = new AesGcm(bKey, _tagLenth))
+        using (var aesGcm = new AesGcm(bKey, _tagLength))
         {
             byte[] nonceBytes = new byte[_nonceLength];
             RandomNumberGenerator.Fill(nonceBytes);
 
             byte[] plaintextBytes = CompressStringToBytes(sPlainText);
             byte[] ciphertextBytes = new byte[plaintextBytes.Length];
-            byte[] tag = new byte[_tagLenth];
+            byte[] tag = new byte[_tagLength];
             aesGcm.Encrypt(nonceBytes, plaintextBytes, ciphertextBytes, tag);
 
             // Clear the plaintext from memory
             CryptographicOperations.ZeroMemory(plaintextBytes);
 
             string sNonce = WESUCompressDecompress.ConvertBinaryToBase64String(nonceBytes);
-            string sCipherText2 = WESUCompressDecompress.ConvertBinaryToBase64String(ciphertextBytes);
+            string sCipher = WESUCompressDecompress.ConvertBinaryToBase64String(ciphertextBytes);
             string sTag = WESUCompressDecompress.ConvertBinaryToBase64String(tag);
-            sCipherText = sNonce + "?" + sCipherText2 + "?" + sTag;
+            sCipherText = sNonce + "?" + sCipher + "?" + sTag;
         }
 
         return sCipherText;
@@ -39,14 +39,14 @@ internal class WESUSymetricEncryption : WESUCompressDecompress
     public string Decrypt(string sCipherTextWithNonceAndTag, byte[] bKey)
     {
         string sPlainText = "";
-        string[] array = sCipherTextWithNonceAndTag.Split("?");
-        if (array.Length > 2)
+        string[] sFields = sCipherTextWithNonceAndTag.Split("?");
+        if (sFields.Length > 2)
         {
-            using (var aesGcm = new AesGcm(bKey, _tagLenth))
+            using (var aesGcm = new AesGcm(bKey, _tagLength))
             {
-                byte[] nonceBytes = ConvertBase64StringtoBinary(array[0]);
-                byte[] ciphertextBytes = ConvertBase64StringtoBinary(array[1]);
-                byte[] tag = ConvertBase64StringtoBinary(array[2]);
+                byte[] nonceBytes = ConvertBase64StringtoBinary(sFields[0]);
+                byte[] ciphertextBytes = ConvertBase64StringtoBinary(sFields[1]);
+                byte[] tag = ConvertBase64StringtoBinary(sFields[2]);
                 var plaintextBytes = new byte[ciphertextBytes.Length];
                 aesGcm.Decrypt(nonceBytes, ciphertextBytes, tag, plaintextBytes);
                 sPlainText = DecompressStringFromBytes(plaintextBytes);
