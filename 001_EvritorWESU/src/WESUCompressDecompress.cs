@@ -28,21 +28,20 @@ internal class WESUCompressDecompress
 
     public string DecompressStringFromBytes(byte[] compressedTextAsBytes)
     {
-        byte[] messageBytes = compressedTextAsBytes;
         using (var inStream = new MemoryStream())
         {
-            int bitLengthOfCompressedMessage = BitConverter.ToInt32(messageBytes, 0);
-            if (bitLengthOfCompressedMessage < 0) { throw new InvalidDataException("Invalid decompressed length in message header."); }
-            inStream.Write(messageBytes, 4, messageBytes.Length - 4);
+            int byteLengthOfDecompressedMessage = BitConverter.ToInt32(compressedTextAsBytes, 0);
+            if (byteLengthOfDecompressedMessage < 0) { throw new InvalidDataException("Invalid decompressed length in message header."); }
+            inStream.Write(compressedTextAsBytes, 4, compressedTextAsBytes.Length - 4);
             inStream.Position = 0;
             using var outStream = new MemoryStream();
             using (var bigStream = new GZipStream(inStream, CompressionMode.Decompress))
             {
                 var buffer = new byte[4096];
                 long totalRead = 0;
-                while (totalRead < bitLengthOfCompressedMessage)
+                while (totalRead < byteLengthOfDecompressedMessage)
                 {
-                    int toRead = (int)Math.Min(buffer.Length, bitLengthOfCompressedMessage - totalRead);
+                    int toRead = (int)Math.Min(buffer.Length, byteLengthOfDecompressedMessage - totalRead);
                     int read = bigStream.Read(buffer, 0, toRead);
                     if (read == 0) { break; }
                     outStream.Write(buffer, 0, read);

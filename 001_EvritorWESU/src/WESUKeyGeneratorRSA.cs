@@ -30,7 +30,7 @@ internal class WESUKeyGeneratorRSA
     }
 
 
-    public void ImportPublicOrPrivateKey(string publicOrPrivateKeyBytes) { _rsa.FromXmlString(publicOrPrivateKeyBytes); }
+    public void ImportPublicOrPrivateKey(string publicOrPrivateKey) { _rsa.FromXmlString(publicOrPrivateKey); }
 
     public byte[] SignWithPublicOrPrivateKey(byte[] dataBytes, string publicOrPrivateKey)
     {
