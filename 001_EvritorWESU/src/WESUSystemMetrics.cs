@@ -34,8 +34,7 @@ namespace Evritor.WESU
 
             // Log base 16 plus one estimates the hex digit count; Convert.ToInt32 rounds half to
             // even rather than truncating, so this can differ from the exact digit count.
-            double Value = Math.Log(uiValue, 16) + 1;
-            int numberOfHexDigits = Convert.ToInt32(Value);
+            int numberOfHexDigits = Convert.ToInt32(Math.Log(uiValue, 16) + 1);
 
             // Every count from 1 up reaches the switch, so each value is masked.
             if (numberOfHexDigits > 0)
@@ -85,8 +84,7 @@ namespace Evritor.WESU
         {
             ulong ulAnonymiseValue = ulValue;
 
-            double Value = Math.Log(ulValue, 16) + 1;
-            int numberOfHexDigits = Convert.ToInt32(Value);
+            int numberOfHexDigits = Convert.ToInt32(Math.Log(ulValue, 16) + 1);
 
             // Counts of 16 or more skip masking and return the input unchanged.
             if ((numberOfHexDigits > 0) && (numberOfHexDigits < 16))
